@@ -86,11 +86,10 @@ public class Workbook
         File.WriteAllBytes(path, stream.ToArray());
     }
 
-    private static IWorkbook Open(string path, string password)
-    {
-        using var stream = File.OpenRead(path);
-        return WorkbookFactory.Create(stream, password, false);
-    }
+    private static IWorkbook Open(string path, string password) =>
+        password == null
+            ? WorkbookFactory.Create(new MemoryStream(File.ReadAllBytes(path)))
+            : WorkbookFactory.Create(new MemoryStream(File.ReadAllBytes(path)), password, false);
 
     private static IWorkbook ReadCsv(string path)
     {
