@@ -207,6 +207,51 @@ public class SpreadsheetToolsTests : IDisposable
     }
 
     [Fact]
+    public void Protect_TheOutputOpensOnlyWithThePassword()
+    {
+        var a = Make("a.xlsx", "Data=x,1");
+        var b = Make("b.xlsx", "One=y", "Two=2");
+
+        Assert.Equal("Successfully protect spreadsheet file.", tools.ProtectSpreadsheetFile(new[] { a }, dir + "/one", "pw"));
+        tools.ProtectSpreadsheetFile(new[] { a, b }, dir + "/two", "pw");
+
+        Assert.ThrowsAny<Exception>(() => Dump(dir + "/one/a_protected.xlsx"));
+        Assert.Equal("Data=x,1", Dump(dir + "/one/a_protected.xlsx", "pw"));
+        Assert.Equal("One=y Two=2", Dump(dir + "/two/b_protected.xlsx", "pw"));
+        Assert.Throws<NotSupportedException>(() => tools.ProtectSpreadsheetFile(new[] { Make("c.xls", "D=1") }, dir, "pw"));
+    }
+
+    [Fact]
+    public void Unlock_NeedsTheRightPassword()
+    {
+        tools.ProtectSpreadsheetFile(new[] { Make("a.xlsx", "Data=x,1") }, dir, "secret");
+        var locked = dir + "/a_protected.xlsx";
+
+        Assert.Equal("Successfully unlock spreadsheet file.", tools.UnlockSpreadsheetFile(new[] { locked }, dir + "/out", "secret"));
+
+        Assert.Equal("Data=x,1", Dump(dir + "/out/a_protected_unlocked.xlsx"));
+        Assert.Contains("password", Assert.ThrowsAny<Exception>(
+            () => tools.UnlockSpreadsheetFile(new[] { locked }, dir + "/bad", "wrong")).Message, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal("Cannot unlock spreadsheet file because the password is null.",
+            tools.UnlockSpreadsheetFile(new[] { locked }, dir, null));
+    }
+
+    [Fact]
+    public void Compress_SavesAtTheLevelAskedAndOpensAgain()
+    {
+        var big = Make("big.xlsx", "Data=" + string.Join(";", Enumerable.Range(0, 400).Select(i => $"row {i} of the sheet,{i}")));
+        var small = Make("small.xls", "Data=a,1");
+
+        tools.CompressSpreadsheetFile(new[] { big }, dir + "/1", 1);
+        tools.CompressSpreadsheetFile(new[] { big, small }, dir + "/9", 9);
+
+        Assert.True(new FileInfo(dir + "/1/big_compressed.xlsb").Length > new FileInfo(dir + "/9/big_compressed.xlsb").Length);
+        Assert.Equal(Dump(big), Dump(dir + "/1/big_compressed.xlsb"));
+        Assert.Equal(Dump(big), Dump(dir + "/9/big_compressed.xlsb"));
+        Assert.Equal("Data=a,1", Dump(dir + "/9/small_compressed.xlsb"));
+    }
+
+    [Fact]
     public void NullOutputPath_AnswersWithTheToolsMessage()
     {
         var path = Make("n.xlsx", "Data=1");

@@ -4,8 +4,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using ICSharpCode.SharpZipLib.Zip;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
@@ -61,13 +63,17 @@ public class Workbook
         }
     }
 
-    public void Save(string path, SaveOptions options) => Save(path, options.SaveFormat);
+    public void Save(string path, SaveOptions options) =>
+        Save(path, options.SaveFormat, (int)((XlsbSaveOptions)options).CompressionType);
 
-    public void Save(string path, SaveFormat format)
+    public void Save(string path, SaveFormat format) => Save(path, format, 0);
+
+    private void Save(string path, SaveFormat format, int compressionLevel)
     {
+        if (Settings.Password != null && format is SaveFormat.Xls or SaveFormat.Csv)
+            throw new NotSupportedException($"Cannot save a password in a {format} file: only xlsx and xlsb files hold one.");
         if (format == SaveFormat.Csv)
         {
-            if (Settings.Password != null) throw new NotSupportedException("A CSV file cannot hold a password.");
             File.WriteAllText(path, WriteCsv(Worksheets[0].Cells));
             return;
         }
@@ -83,7 +89,25 @@ public class Workbook
 
         using var stream = new MemoryStream();
         book.Write(stream, true);
-        File.WriteAllBytes(path, stream.ToArray());
+        var bytes = compressionLevel > 0 ? Deflate(stream.ToArray(), compressionLevel) : stream.ToArray();
+        File.WriteAllBytes(path, Settings.Password == null ? bytes : AgileEncryption.Encrypt(bytes, Settings.Password));
+    }
+
+    // The same package with its entries deflated at the level given (1 to 9).
+    private static byte[] Deflate(byte[] package, int level)
+    {
+        using var output = new MemoryStream();
+        using (var zip = new ZipOutputStream(output) { UseZip64 = UseZip64.Off })
+        {
+            zip.SetLevel(level);
+            foreach (var entry in new ZipArchive(new MemoryStream(package)).Entries)
+            {
+                zip.PutNextEntry(new ZipEntry(entry.FullName));
+                entry.Open().CopyTo(zip);
+            }
+        }
+
+        return output.ToArray();
     }
 
     private static IWorkbook Open(string path, string password) =>
