@@ -79,7 +79,7 @@ public class Workbook
         }
 
         var book = Book;
-        if (format == SaveFormat.Xls != Book is HSSFWorkbook)
+        if ((format == SaveFormat.Xls) != (Book is HSSFWorkbook))
         {
             // NPOI cannot copy sheets between its .xls and .xlsx classes: copy cell by cell.
             var target = new Workbook(format == SaveFormat.Xls ? new HSSFWorkbook() : new XSSFWorkbook());
