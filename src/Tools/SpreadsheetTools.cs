@@ -139,7 +139,7 @@ internal class SpreadsheetTools
     }
 
     [McpServerTool]
-    [Description("Reverse the spreadsheet files.")]
+    [Description("Rotate the spreadsheet files.")]
     public string RotateSpreadsheetFile(
         [Description("The paths to the input spreadsheet files")] string[] inputPaths,
         [Description("The path to the output file")] string outputPath,
