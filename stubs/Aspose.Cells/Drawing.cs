@@ -119,6 +119,7 @@ namespace Aspose.Cells
     }
 }
 
+// Tables: the namespace that the tools' usings name.
 namespace Aspose.Cells.Tables
 {
     public class ListObjectCollection : SheetObjects
