@@ -48,9 +48,10 @@ public class Cells : IEnumerable
 
     public int Count => All.Count();
 
-    public int MaxDataRow => Data.Select(c => c.RowIndex).DefaultIfEmpty(-1).Max();
+    // Both are read in the tools' loop conditions: each row is searched from its end.
+    public int MaxDataRow => RowList.Reverse().FirstOrDefault(r => LastDataColumn(r) >= 0)?.RowNum ?? -1;
 
-    public int MaxDataColumn => Data.Select(c => c.ColumnIndex).DefaultIfEmpty(-1).Max();
+    public int MaxDataColumn => RowList.Select(LastDataColumn).DefaultIfEmpty(-1).Max();
 
     public Range MaxDisplayRange => new() { RowCount = MaxDataRow + 1 };
 
@@ -61,6 +62,13 @@ public class Cells : IEnumerable
     private IEnumerable<ICell> All => RowList.SelectMany(r => r.Cells);
 
     private IEnumerable<ICell> Data => All.Where(c => c.CellType != CellType.Blank);
+
+    private static int LastDataColumn(IRow row)
+    {
+        for (var c = row.LastCellNum - 1; c >= 0; c--)
+            if (row.GetCell(c) is { CellType: not CellType.Blank }) return c;
+        return -1;
+    }
 
     // A snapshot, so that the loop body may change or empty the cells it is given.
     public IEnumerator GetEnumerator() => All.Select(c => new Cell(Sheet, c.RowIndex, c.ColumnIndex)).ToList().GetEnumerator();
@@ -99,7 +107,8 @@ public class Cells : IEnumerable
 
     public void DeleteRow(int row)
     {
-        for (int r = row, last = Sheet.LastRowNum; r <= last; r++) CopyRow(this, r + 1, r);
+        if (Sheet.GetRow(row) is { } old) Sheet.RemoveRow(old);
+        if (row < Sheet.LastRowNum) Sheet.ShiftRows(row + 1, Sheet.LastRowNum, -1);
     }
 
     public void DeleteColumn(int column)
@@ -177,7 +186,7 @@ public class Cell
     public bool IsFormula => Raw?.CellType == CellType.Formula;
 
     public string StringValue => Raw == null ? "" : new DataFormatter().FormatCellValue(Raw,
-        sheet.Workbook.GetCreationHelper().CreateFormulaEvaluator());
+        IsFormula ? sheet.Workbook.GetCreationHelper().CreateFormulaEvaluator() : null);
 
     public object Value
     {
