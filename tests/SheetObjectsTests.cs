@@ -168,4 +168,8 @@ public class SheetObjectsTests : IDisposable
             Assert.Equal(new Rgba32(r, g, b, 25), image[0, 0]);
         }
     }
+
+    [Fact]
+    public Task Watermark_RefusesAColourItCannotRead() =>
+        Assert.ThrowsAsync<ArgumentException>(() => tools.WatermarkSpreadsheetFile(new[] { Make("a.xlsx") }, dir, "notacolour", "DRAFT"));
 }

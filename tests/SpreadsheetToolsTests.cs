@@ -111,11 +111,13 @@ public class SpreadsheetToolsTests : IDisposable
     [InlineData(true, true, "Apple pie,Apple,pear,apple pie")]
     public void Replace_HonoursCaseAndWholeCell(bool caseSensitive, bool wholeCell, string expected)
     {
-        var path = Make("t.xlsx", "Data=Apple pie,Apple,apple,apple pie");
+        var path = Make("t.xlsx", "Data=Apple pie,Apple,apple,apple pie;1,=A2+1");
 
         tools.ReplaceTextInSpreadsheetFile("apple", "pear", caseSensitive, wholeCell, new[] { path }, dir);
 
-        Assert.Equal("Data=" + expected, Dump(dir + "/t_replaced.xlsx"));
+        Assert.Equal("Data=" + expected + ";1,2", Dump(dir + "/t_replaced.xlsx"));
+        using var book = new XSSFWorkbook(File.OpenRead(dir + "/t_replaced.xlsx"));
+        Assert.Equal(new[] { CellType.Numeric, CellType.Formula }, book.GetSheetAt(0).GetRow(1).Cells.Select(c => c.CellType));
     }
 
     [Theory]

@@ -470,12 +470,13 @@ internal class SpreadsheetTools
                         if (isCaseSensitive == false)
                         {
                             var value = cell.Value.ToString();
-                            cell.Value = value.Replace(replace, with, StringComparison.CurrentCultureIgnoreCase);
+                            if (value.Contains(replace, StringComparison.CurrentCultureIgnoreCase))
+                                cell.Value = value.Replace(replace, with, StringComparison.CurrentCultureIgnoreCase);
                         }
                         else
                         {
                             var value = cell.Value.ToString();
-                            cell.Value = value.Replace(replace, with);
+                            if (value.Contains(replace)) cell.Value = value.Replace(replace, with);
                         }
                     }
         }
@@ -1033,7 +1034,7 @@ internal class SpreadsheetTools
         return "Cannot protect spreadsheet file because the password is null.";
     }
 
-    public async void AddWatermarkToSpreadsheet(Workbook workbook, string watermarkText, string watermarkColorHex)
+    public async Task AddWatermarkToSpreadsheet(Workbook workbook, string watermarkText, string watermarkColorHex)
     {
         foreach (var worksheet in workbook.Worksheets)
         {
@@ -1096,7 +1097,7 @@ internal class SpreadsheetTools
                 var workbook = new Workbook(inputPaths[0]);
                 if (workbook != null)
                 {
-                    AddWatermarkToSpreadsheet(workbook, watermarkText, watermarkColorHex);
+                    await AddWatermarkToSpreadsheet(workbook, watermarkText, watermarkColorHex);
                     var fileName = Path.GetFileNameWithoutExtension(inputPaths[0]) + "_watermarked";
                     var savePath = Path.Combine(outputPath, fileName + ext);
 
@@ -1119,7 +1120,7 @@ internal class SpreadsheetTools
                 var workbook = new Workbook(filePath);
                 if (workbook != null)
                 {
-                    AddWatermarkToSpreadsheet(workbook, watermarkText, watermarkColorHex);
+                    await AddWatermarkToSpreadsheet(workbook, watermarkText, watermarkColorHex);
 
                     var fileName = Path.GetFileNameWithoutExtension(filePath) + "_watermarked";
                     var savePath = Path.Combine(outputPath, fileName + ext);
