@@ -1108,11 +1108,11 @@ internal class SpreadsheetTools
                 return "Cannot added watermark to spreadsheet file because of cannot create a workbook.";
             }
 
-            var format = "Added watermark to the following files:";
+            var result = "Added watermark to the following files:";
 
             foreach (var filePath in inputPaths)
             {
-                format += "\n" + filePath;
+                result += "\n" + filePath;
 
                 var ext = Path.GetExtension(filePath).ToLower();
                 var saveFormat = CommonHelper.GetSaveFormat(ext);
@@ -1129,11 +1129,11 @@ internal class SpreadsheetTools
                 }
                 else
                 {
-                    format += "\nCannot add watermark to " + filePath + " because of cannot create a workbook.";
+                    result += "\nCannot add watermark to " + filePath + " because of cannot create a workbook.";
                 }
             }
 
-            return format;
+            return result;
         }
 
         return "Cannot added watermark to spreadsheet file because of the watermark text is null.";
@@ -1168,13 +1168,13 @@ internal class SpreadsheetTools
             return "Successfully converted the spreadsheet file.";
         }
 
-        var format = "Converted the following files:";
+        var result = "Converted the following files:";
         var saveFormat2 = CommonHelper.GetSaveFormat(outputFormat);
 
         foreach (var filePath in inputPaths)
         {
             var ext = Path.GetExtension(filePath).ToLower();
-            format += "\n" + filePath;
+            result += "\n" + filePath;
 
             var workbook = new Workbook(filePath);
             var fileName = Path.GetFileNameWithoutExtension(filePath);
@@ -1184,7 +1184,7 @@ internal class SpreadsheetTools
             workbook.Save(savePath, saveFormat2);
         }
 
-        return format;
+        return result;
     }
 
 
@@ -1198,23 +1198,23 @@ internal class SpreadsheetTools
     {
         if (inputPaths.Length != 0)
         {
-            var format = "Merging the following files:";
+            var result = "Merging the following files:";
             var saveFormat = CommonHelper.GetSaveFormat(outputFormat);
             var workbook = new Workbook();
             workbook.Worksheets.Clear();
 
             foreach (var filePath in inputPaths)
             {
-                format += "\n" + filePath;
+                result += "\n" + filePath;
                 var source = new Workbook(filePath);
                 workbook.Combine(source);
             }
 
-            format += "\nSaving merged file to: " + outputPath;
-            format += "\nOutput format: " + saveFormat;
+            result += "\nSaving merged file to: " + outputPath;
+            result += "\nOutput format: " + saveFormat;
             workbook.Save(outputPath, saveFormat);
 
-            return format;
+            return result;
         }
 
         return "Cannot merge files because of the paths are empty";
