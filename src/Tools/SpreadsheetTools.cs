@@ -1048,13 +1048,13 @@ internal class SpreadsheetTools
             txtBoxFill.Transparency = 0.9;
             txtBoxFill.FillType = FillType.Solid;
 
-            var hasHexColor = false;
+            var useDefaultColor = false;
             if (watermarkColorHex == null)
-                hasHexColor = true;
+                useDefaultColor = true;
             else
                 txtBoxFill.SolidFill.Color = ColorTranslator.FromHtml(watermarkColorHex);
 
-            if (hasHexColor)
+            if (useDefaultColor)
                 txtBoxFill.SolidFill.Color = Color.Blue;
 
             await using (var stream = new MemoryStream())
