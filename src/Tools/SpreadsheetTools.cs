@@ -789,7 +789,7 @@ internal class SpreadsheetTools
         return combined;
     }
 
-    private void ExtractAllImage(Workbook workbook, string folderPath)
+    private void ExtractAllChartImages(Workbook workbook, string folderPath)
     {
         foreach (var ws in workbook.Worksheets)
         {
@@ -822,7 +822,7 @@ internal class SpreadsheetTools
             {
                 var workbook = new Workbook(inputPaths[0]);
                 Directory.CreateDirectory(outputPath);
-                ExtractAllImage(workbook, outputPath);
+                ExtractAllChartImages(workbook, outputPath);
             }
             else
             {
@@ -833,7 +833,7 @@ internal class SpreadsheetTools
                     var folderPath = Path.Combine(outputPath, fileNameWithoutExt);
                     Directory.CreateDirectory(folderPath);
 
-                    ExtractAllImage(workbook, folderPath);
+                    ExtractAllChartImages(workbook, folderPath);
                 }
             }
 
