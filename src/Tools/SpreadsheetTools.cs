@@ -419,7 +419,7 @@ internal class SpreadsheetTools
             var saveFormat = CommonHelper.GetSaveFormat(ext);
 
             var workbook = new Workbook(inputPaths[0]);
-            var directory = Path.Combine(outputPath, Path.GetFileNameWithoutExtension(inputPaths[0])).ToString();
+            var directory = Path.Combine(outputPath, Path.GetFileNameWithoutExtension(inputPaths[0]));
             Directory.CreateDirectory(directory);
             var dataStream = ConvertToText(workbook, outFormat, new Dictionary<string, string>());
             ExtractAllImages(directory, workbook);
@@ -439,7 +439,7 @@ internal class SpreadsheetTools
             var saveFormat = CommonHelper.GetSaveFormat(ext);
 
             var workbook = new Workbook(filePath);
-            var directory = Path.Combine(outputPath, Path.GetFileNameWithoutExtension(filePath)).ToString();
+            var directory = Path.Combine(outputPath, Path.GetFileNameWithoutExtension(filePath));
             Directory.CreateDirectory(directory);
             var dataStream = ConvertToText(workbook, outFormat, new Dictionary<string, string>());
 
