@@ -899,8 +899,6 @@ internal class SpreadsheetTools
 
         if (inputPaths.Length == 1)
         {
-            var ext = Path.GetExtension(outputPath).ToLower();
-
             var saveOptions = new XlsbSaveOptions
                 { CompressionType = (OoxmlCompressionType)compressionLevel };
             var workbook = new Workbook(inputPaths[0]);
@@ -913,8 +911,6 @@ internal class SpreadsheetTools
         {
             foreach (var filePath in inputPaths)
             {
-                var ext = Path.GetExtension(outputPath).ToLower();
-
                 var saveOptions = new XlsbSaveOptions
                     { CompressionType = (OoxmlCompressionType)compressionLevel };
 
@@ -1156,7 +1152,6 @@ internal class SpreadsheetTools
 
         if (inputPaths.Length == 1)
         {
-            var ext = Path.GetExtension(inputPaths[0]).ToLower();
             var saveFormat = CommonHelper.GetSaveFormat(outputFormat);
 
             var workbook = new Workbook(inputPaths[0]);
@@ -1173,7 +1168,6 @@ internal class SpreadsheetTools
 
         foreach (var filePath in inputPaths)
         {
-            var ext = Path.GetExtension(filePath).ToLower();
             result += "\n" + filePath;
 
             var workbook = new Workbook(filePath);
